@@ -204,8 +204,8 @@ namespace Torvoza.Json
             {
                 // Each row array is matched to columns by position, so a row with more values than
                 // columns throws, and the values are converted to each column's DataType by the
-                // DataTable.
-                ra.ForEach(r => dt.Rows.Add(r));
+                // DataTable; a row read as null gets no values, so its cells take their defaults.
+                ra.ForEach(r => dt.Rows.Add(r ?? new Object[0]));
             }
             return dt;
         }
@@ -290,7 +290,7 @@ namespace Torvoza.Json
                 if (reader.Value.ToString() != "ItemArray") continue;
                 arr = ReadArray(reader);
                 // The break leaves the reader on the EndArray of ItemArray; a row with no
-                // ItemArray yields null, which Rows.Add turns into a row of default values.
+                // ItemArray yields null, which ReadTable adds as a row of default values.
                 break;
             }
             return arr;

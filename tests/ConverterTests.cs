@@ -98,6 +98,11 @@ public class ConverterTests
             "{\"Columns\":[{\"ColumnName\":\"x\",\"DataType\":\"System.IO.FileInfo\"}]}"));
         Assert.Throws<ArgumentException>(() => JsonParams.DeserializeDataTable(
             "{\"Columns\":[" + IdColumn + "],\"Rows\":[{\"ItemArray\":[1,2]}]}"));
+
+        var noItems = JsonParams.DeserializeDataTable("{\"TableName\":\"t\",\"Columns\":[" + IdColumn + "],\"Rows\":[{},{\"ItemArray\":[4]}]}");
+        Assert.Equal(2, noItems.Rows.Count);
+        Assert.Equal(DBNull.Value, noItems.Rows[0]["x"]);
+        Assert.Equal(4, noItems.Rows[1]["x"]);
     }
 
     [Fact]
