@@ -82,6 +82,8 @@ namespace Torvoza.Json
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             var ds = new DataSet();
             DataTable[] dta = null;
             while (reader.Read())
@@ -90,8 +92,7 @@ namespace Torvoza.Json
                     break;
                 if (reader.TokenType != JsonToken.PropertyName) continue;
                 // The reader sits on a property name here; each case must advance past that
-                // property's value, because unknown names fall through and the loop then skips
-                // their value tokens one by one.
+                // property's value, and unknown names skip their whole value.
                 switch (reader.Value.ToString())
                 {
                     case "DataSetName":
@@ -99,6 +100,9 @@ namespace Torvoza.Json
                         break;
                     case "Tables":
                         dta = ReadTables(reader, serializer);
+                        break;
+                    default:
+                        reader.Skip();
                         break;
                 }
             }
@@ -168,12 +172,14 @@ namespace Torvoza.Json
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             return ReadTable(reader, serializer);
         }
 
         /// <summary>
         /// Expects the reader on the table's StartObject and stops at its matching EndObject;
-        /// unknown properties are skipped.
+        /// unknown properties are skipped with their whole value.
         /// </summary>
         public DataTable ReadTable(JsonReader reader, JsonSerializer serializer)
         {
@@ -195,6 +201,9 @@ namespace Torvoza.Json
                     case "Rows":
                         ra = ReadRows(reader, serializer);
                         break;
+                    default:
+                        reader.Skip();
+                        break;
                 }
             }
             // Rows are added only after the whole object is read, so Columns may come before or
@@ -202,6 +211,12 @@ namespace Torvoza.Json
             // Rows.Add.
             if (dt.Columns.Count > 0 && ra != null)
             {
+                // A byte array cell is written as a base64 string and a char array cell as an array
+                // of strings, so each is turned back into its column's type first.
+                foreach (var r in ra.Where(r => r != null))
+                    for (var i = 0; i < r.Length && i < dt.Columns.Count; i++)
+                        if (dt.Columns[i].DataType.IsArray && r[i] != null)
+                            r[i] = (r[i] as JToken ?? new JValue(r[i])).ToObject(dt.Columns[i].DataType);
                 // Each row array is matched to columns by position, so a row with more values than
                 // columns throws, and the values are converted to each column's DataType by the
                 // DataTable; a row read as null gets no values, so its cells take their defaults.
@@ -241,6 +256,9 @@ namespace Torvoza.Json
                         // The type name comes from the JSON, so it is passed through a fixed list
                         // of simple types before it can become a column type.
                         column.DataType = ResolveColumnType(reader.ReadAsString());
+                        break;
+                    default:
+                        reader.Skip();
                         break;
                 }
             }
@@ -284,10 +302,14 @@ namespace Torvoza.Json
                 if (reader.TokenType == JsonToken.EndObject)
                     break;
                 if (reader.TokenType != JsonToken.PropertyName) continue;
-                // Properties other than ItemArray are skipped; after ItemArray the loop stops
-                // before the row's EndObject, and the Rows loop then steps over that token as a
-                // non-StartObject.
-                if (reader.Value.ToString() != "ItemArray") continue;
+                // Properties other than ItemArray are skipped with their whole value; after ItemArray
+                // the loop stops before the row's EndObject, and the Rows loop then steps over that
+                // token as a non-StartObject.
+                if (reader.Value.ToString() != "ItemArray")
+                {
+                    reader.Skip();
+                    continue;
+                }
                 arr = ReadArray(reader);
                 // The break leaves the reader on the EndArray of ItemArray; a row with no
                 // ItemArray yields null, which ReadTable adds as a row of default values.
@@ -305,9 +327,10 @@ namespace Torvoza.Json
             {
                 if (reader.TokenType == JsonToken.EndArray)
                     break;
-                // Only scalar token values are kept; a nested array or object in ItemArray would
-                // add null for its start and end tokens and misalign the columns.
-                list.Add(reader.Value);
+                // Scalar token values are kept as they are and a nested array, such as a char array
+                // cell, as a JArray; a nested object would add null for its start and end tokens
+                // and misalign the columns.
+                list.Add(reader.TokenType == JsonToken.StartArray ? JToken.ReadFrom(reader) : reader.Value);
             }
             return list.ToArray();
         }

@@ -66,6 +66,10 @@ public class ConverterTests
     public void DataTableRoundTrips()
     {
         var table = Table();
+        table.Columns.Add("Bytes", typeof(byte[]));
+        table.Columns.Add("Chars", typeof(char[]));
+        table.Rows[0]["Bytes"] = new byte[] { 1, 2, 3 };
+        table.Rows[0]["Chars"] = new[] { 'a', 'b' };
         AssertSameTable(table, Converter.DeserializeObject<DataTable>(Converter.SerializeObject(table)));
     }
 
@@ -80,6 +84,12 @@ public class ConverterTests
         Assert.Equal(2, back.Tables.Count);
         AssertSameTable(set.Tables[0], back.Tables[0]);
         AssertSameTable(set.Tables[1], back.Tables[1]);
+
+        var nulls = Converter.DeserializeObject<Tuple<DataTable, DataSet, string>>(
+            Converter.SerializeObject(Tuple.Create<DataTable, DataSet, string>(null, null, "z")));
+        Assert.Null(nulls.Item1);
+        Assert.Null(nulls.Item2);
+        Assert.Equal("z", nulls.Item3);
     }
 
     private const string IdColumn = "{\"ColumnName\":\"x\",\"DataType\":\"System.Int32\"}";
