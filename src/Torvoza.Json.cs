@@ -118,7 +118,7 @@ namespace Torvoza.Json
         {
             // Tables is read only when the very next token opens an array; any other value yields
             // null, so the data set then gets no tables rather than an error.
-            if (!(!reader.Read() || reader.TokenType != JsonToken.StartArray))
+            if (reader.Read() && reader.TokenType == JsonToken.StartArray)
             {
                 var tables = new List<DataTable>();
                 var dc = new DataTableConverter();
@@ -159,7 +159,7 @@ namespace Torvoza.Json
             {
                 dc.WriteTable(d, writer, serializer);
             }
-                writer.WriteEndArray();
+            writer.WriteEndArray();
         }
     }
 
