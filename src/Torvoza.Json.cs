@@ -85,7 +85,7 @@ namespace Torvoza.Json
             if (reader.TokenType == JsonToken.Null)
                 return null;
             var ds = new DataSet();
-            DataTable[] dta = null;
+            DataTable[] tables = null;
             while (reader.Read())
             {
                 if (reader.TokenType == JsonToken.EndObject)
@@ -99,7 +99,7 @@ namespace Torvoza.Json
                         ds.DataSetName = reader.ReadAsString();
                         break;
                     case "Tables":
-                        dta = ReadTables(reader, serializer);
+                        tables = ReadTables(reader, serializer);
                         break;
                     default:
                         reader.Skip();
@@ -107,9 +107,9 @@ namespace Torvoza.Json
                 }
             }
 
-            if (dta != null)
+            if (tables != null)
             {
-                ds.Tables.AddRange(dta);
+                ds.Tables.AddRange(tables);
             }
             return ds;
         }
@@ -121,7 +121,7 @@ namespace Torvoza.Json
             if (reader.Read() && reader.TokenType == JsonToken.StartArray)
             {
                 var tables = new List<DataTable>();
-                var dc = new DataTableConverter();
+                var tableConverter = new DataTableConverter();
                 while(reader.Read())
                 {
                     if (reader.TokenType == JsonToken.EndArray)
@@ -131,7 +131,7 @@ namespace Torvoza.Json
                         // ReadTable is entered with the reader on the table's StartObject and
                         // returns on its matching EndObject, so the outer loop resumes at the next
                         // table or the closing bracket.
-                        var dt = dc.ReadTable(reader, serializer);
+                        var dt = tableConverter.ReadTable(reader, serializer);
                         tables.Add(dt);
                     }
                 }
@@ -153,11 +153,11 @@ namespace Torvoza.Json
 
         public void WriteTables(DataTableCollection tables, JsonWriter writer, JsonSerializer serializer)
         {
-            var dc = new DataTableConverter();
+            var tableConverter = new DataTableConverter();
             writer.WriteStartArray();
             foreach (DataTable d in tables)
             {
-                dc.WriteTable(d, writer, serializer);
+                tableConverter.WriteTable(d, writer, serializer);
             }
             writer.WriteEndArray();
         }
@@ -184,7 +184,7 @@ namespace Torvoza.Json
         public DataTable ReadTable(JsonReader reader, JsonSerializer serializer)
         {
             var dt = new DataTable();
-            List<Object[]> ra = null;
+            List<Object[]> rows = null;
             while (reader.Read())
             {
                 if (reader.TokenType == JsonToken.EndObject)
@@ -199,7 +199,7 @@ namespace Torvoza.Json
                         ReadColumns(dt, reader, serializer);
                         break;
                     case "Rows":
-                        ra = ReadRows(reader, serializer);
+                        rows = ReadRows(reader, serializer);
                         break;
                     default:
                         reader.Skip();
@@ -209,18 +209,18 @@ namespace Torvoza.Json
             // Rows are added only after the whole object is read, so Columns may come before or
             // after Rows in the JSON; with no columns, any rows are dropped instead of failing in
             // Rows.Add.
-            if (dt.Columns.Count > 0 && ra != null)
+            if (dt.Columns.Count > 0 && rows != null)
             {
                 // A byte array cell is written as a base64 string and a char array cell as an array
                 // of strings, so each is turned back into its column's type first.
-                foreach (var r in ra.Where(r => r != null))
+                foreach (var r in rows.Where(r => r != null))
                     for (var i = 0; i < r.Length && i < dt.Columns.Count; i++)
                         if (dt.Columns[i].DataType.IsArray && r[i] != null)
                             r[i] = (r[i] as JToken ?? new JValue(r[i])).ToObject(dt.Columns[i].DataType);
                 // Each row array is matched to columns by position, so a row with more values than
                 // columns throws, and the values are converted to each column's DataType by the
                 // DataTable; a row read as null gets no values, so its cells take their defaults.
-                ra.ForEach(r => dt.Rows.Add(r ?? new Object[0]));
+                rows.ForEach(r => dt.Rows.Add(r ?? new Object[0]));
             }
             return dt;
         }
@@ -374,13 +374,13 @@ namespace Torvoza.Json
         private void WriteRows(DataRowCollection Rows, JsonWriter writer, JsonSerializer serializer)
         {
             writer.WriteStartArray();
-            foreach (DataRow c in Rows)
+            foreach (DataRow row in Rows)
             {
                 writer.WriteStartObject();
                 writer.WritePropertyName("ItemArray");
                 // Values go through the shared serializer, so DateTime cells come out in the
                 // yyyy-MM-dd HH:mm:ss.fff format set in Converter.
-                serializer.Serialize(writer, c.ItemArray);
+                serializer.Serialize(writer, row.ItemArray);
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
