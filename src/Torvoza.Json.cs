@@ -19,14 +19,13 @@ namespace Torvoza.Json
 
         static Converter()
         {
+            _jsonSerializerSettings = new JsonSerializerSettings();
             // Dates are written as, for example, 2000-01-02 03:04:05.678, with no time zone, so
             // reading them back gives unspecified-kind DateTime values.
-            var c = new IsoDateTimeConverter
+            _jsonSerializerSettings.Converters.Add(new IsoDateTimeConverter
             {
                 DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff"
-            };
-            _jsonSerializerSettings = new JsonSerializerSettings();
-            _jsonSerializerSettings.Converters.Add(c);
+            });
             _jsonSerializerSettings.Converters.Add(new DataTableConverter());
             _jsonSerializerSettings.Converters.Add(new DataSetConverter());
             // The serializer is built from the same settings so JToken conversion matches string
@@ -55,12 +54,11 @@ namespace Torvoza.Json
         /// </summary>
         public static string SerializeObject(object value, NullValueHandling hand)
         {
-            var c = new IsoDateTimeConverter
+            var jsonSerializerSettings = new JsonSerializerSettings();
+            jsonSerializerSettings.Converters.Add(new IsoDateTimeConverter
             {
                 DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff"
-            };
-            var jsonSerializerSettings = new JsonSerializerSettings();
-            jsonSerializerSettings.Converters.Add(c);
+            });
             jsonSerializerSettings.Converters.Add(new DataTableConverter());
             jsonSerializerSettings.Converters.Add(new DataSetConverter());
             jsonSerializerSettings.NullValueHandling=hand;
@@ -77,7 +75,7 @@ namespace Torvoza.Json
     {
         public override bool CanConvert(Type objectType)
         {
-            return (typeof(DataSet).IsAssignableFrom(objectType));
+            return typeof(DataSet).IsAssignableFrom(objectType);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
@@ -131,8 +129,7 @@ namespace Torvoza.Json
                         // ReadTable is entered with the reader on the table's StartObject and
                         // returns on its matching EndObject, so the outer loop resumes at the next
                         // table or the closing bracket.
-                        var dt = tableConverter.ReadTable(reader, serializer);
-                        tables.Add(dt);
+                        tables.Add(tableConverter.ReadTable(reader, serializer));
                     }
                 }
                 return tables.ToArray();
@@ -167,7 +164,7 @@ namespace Torvoza.Json
     {
         public override bool CanConvert(Type objectType)
         {
-            return (typeof(DataTable).IsAssignableFrom(objectType));
+            return typeof(DataTable).IsAssignableFrom(objectType);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
@@ -337,8 +334,7 @@ namespace Torvoza.Json
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            var dt = (DataTable) value;
-            WriteTable(dt, writer, serializer);
+            WriteTable((DataTable)value, writer, serializer);
         }
 
         public void WriteTable(DataTable dt, JsonWriter writer, JsonSerializer serializer)
